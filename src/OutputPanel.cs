@@ -245,7 +245,7 @@ namespace Vwp19Control
             {
                 // Only an accepted change is stored. Setting SelectedIndex in code does not raise
                 // SelectionChangeCommitted, so the restore sends nothing.
-                if (r == CommandResult.Ok) { app.Settings.Set(key, (now + 1).ToString()); }
+                if (r == CommandResult.Success) { app.Settings.Set(key, (now + 1).ToString()); }
                 else { combo.SelectedIndex = previous; }
             });
         }
@@ -269,7 +269,7 @@ namespace Vwp19Control
                 {
                     // On refusal the combo is only reset if that output is still shown; otherwise
                     // SelectOutput will show the stored value anyway.
-                    if (r == CommandResult.Ok)
+                    if (r == CommandResult.Success)
                     {
                         Apply(o, st => set(st, v));
                         if (done != null) { done(); }
@@ -301,7 +301,7 @@ namespace Vwp19Control
             if (states[o].Picture[k] == v) { return; }
             bool sent = app.Send(Api.SetPicture(PictureAttrs[k], o, v), delegate(CommandResult r)
             {
-                if (r == CommandResult.Ok) { Apply(o, st => st.Picture[k] = v); }
+                if (r == CommandResult.Success) { Apply(o, st => st.Picture[k] = v); }
                 // Redrawn either way: after Ok it shows the new value, after a refusal it goes
                 // back to the stored one.
                 if (o == output) { ShowPicture(k); }

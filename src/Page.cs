@@ -17,7 +17,7 @@ namespace Vwp19Control
         protected int NextY = 64;
         private readonly Panel spacer = new Panel { Size = new Size(1, 8), BackColor = Theme.Page };
 
-        protected Page(MainForm app, string title, string subtitle)
+        protected Page(MainForm app, string title, string subtitle = null)
         {
             App = app;
             Dock = DockStyle.Fill;
@@ -147,7 +147,7 @@ namespace Vwp19Control
                 {
                     // A refused routing leaves the remembered list alone, though the combos keep
                     // what the user picked.
-                    if (r == CommandResult.Ok) { App.Settings.Set(settingsKey, String.Join(",", text)); }
+                    if (r == CommandResult.Success) { App.Settings.Set(settingsKey, String.Join(",", text)); }
                 });
             };
             card.Controls.Add(inOrder);

@@ -68,7 +68,7 @@ namespace Vwp19Control
             {
                 // The choice is saved and highlighted only once the command is sent, so the tiles
                 // keep showing the last layout the unit accepted.
-                if (r != CommandResult.Sent)
+                if (r != CommandResult.Success)
                 {
                     return;
                 }
@@ -220,7 +220,7 @@ namespace Vwp19Control
                     // user changes, so the revert does not send again.
                     bool sent = app.Send(Api.SetEdid(port, index), r =>
                     {
-                        if (r == CommandResult.Sent) app.Settings.Set(key, index.ToString());
+                        if (r == CommandResult.Success) app.Settings.Set(key, index.ToString());
                         else combo.SelectedIndex = app.Settings.GetInt(key, -1);
                     });
                     if (!sent)
@@ -375,7 +375,7 @@ namespace Vwp19Control
             if (answer != DialogResult.OK) return;
             App.Send(command, r =>
             {
-                if (r != CommandResult.Sent) return;
+                if (r != CommandResult.Success) return;
                 var reboot = MessageBox.Show(this,
                     "Network settings written. They apply after a reboot.\n\nReboot the device now? " +
                     "Afterwards, reconnect using " + newAddress + ".",
@@ -398,7 +398,7 @@ namespace Vwp19Control
             }
             App.Send("SET SYS RBT", r =>
             {
-                if (r == CommandResult.Sent)
+                if (r == CommandResult.Success)
                     App.Status("Rebooting." + (note != null ? " Reconnect using " + note + "." : " Reconnect when the unit is back up."), Theme.Warn);
             });
         }

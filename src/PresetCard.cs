@@ -24,7 +24,7 @@ namespace Vwp19Control
         public Action<int> Recalled;
 
         public PresetCard(MainForm app, string title, string key,
-            Func<int, string> save, Func<int, string> load, string loadHint) : base(title)
+            Func<int, string> save, Func<int, string> load, string loadHint = null) : base(title)
         {
             this.app = app;
             this.key = key;
@@ -90,7 +90,7 @@ namespace Vwp19Control
             app.Send(save(n), delegate(CommandResult r)
             {
                 // On a refusal there is no status and no Saved call.
-                if (r != CommandResult.Ok) { return; }
+                if (r != CommandResult.Success) { return; }
                 app.Status("Saved preset " + n + " (" + PresetName(n) + ")", Theme.Good);
                 if (Saved != null) { Saved(n); }
             });
@@ -104,7 +104,7 @@ namespace Vwp19Control
             if (app.Send(load(n), delegate(CommandResult r)
             {
                 // Recalled runs only after the device accepted the slot.
-                if (r != CommandResult.Ok) { return; }
+                if (r != CommandResult.Success) { return; }
                 app.Status("Recalled preset " + n + " (" + PresetName(n) + ")", Theme.Good);
                 if (Recalled != null) { Recalled(n); }
             }) && loadHint != null)

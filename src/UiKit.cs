@@ -205,7 +205,7 @@ namespace Vwp19Control
         }
 
         /// <summary>Paint a grid of cells into a rectangle, highlighted per cell.</summary>
-        public static void DrawGrid(Graphics g, Rectangle r, int cols, int rows, bool selected, bool[] highlight)
+        public static void DrawGrid(Graphics g, Rectangle r, int cols, int rows, bool selected, bool[] highlight = null)
         {
             // Float cell sizes make the cells fill the rectangle exactly. For example, 76 px
             // across 3 columns gives 25.33 px per column.

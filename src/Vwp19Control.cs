@@ -524,7 +524,7 @@ namespace Vwp19Control
 
         // Send one command; the reply is read on a worker thread so the window
         // never freezes while the device answers.
-        public bool Send(string command, Action<CommandResult> after)
+        public bool Send(string command, Action<CommandResult> after = null)
         {
             if (!Device.IsConnected)
             {
@@ -570,7 +570,7 @@ namespace Vwp19Control
         }
 
         // Send a list one command at a time, waiting for each answer.
-        public bool SendAll(IList<string> commands, Action<bool> after)
+        public bool SendAll(IList<string> commands, Action<bool> after = null)
         {
             // An empty list reports success at once and never calls after.
             if (commands.Count == 0) return true;

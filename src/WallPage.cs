@@ -81,7 +81,7 @@ public sealed class WallPage : Page {
         // State changes only after the unit accepts the layout. A failed send leaves the page on
         // the old layout.
         App.Send(Api.SetWallLayout(L), delegate(CommandResult r) {
-            if (r != CommandResult.Ok) return;
+            if (r != CommandResult.Success) return;
             editor.LayoutChanged();   // the unit shows its own message now
             layout = i;
             App.WallKnown = true;
@@ -105,7 +105,7 @@ public sealed class WallPage : Page {
         if (index >= 0) { ChooseLayout(index); return; }
         WallLayout wanted = Api.CustomWallLayout(cols, rows);
         App.Send(Api.SetWallLayout(wanted), delegate(CommandResult r) {
-            if (r != CommandResult.Ok) return;
+            if (r != CommandResult.Success) return;
             editor.LayoutChanged();
             custom = wanted;
             layout = CustomIndex;
@@ -170,7 +170,7 @@ public sealed class WallPage : Page {
         // Until a layout has been confirmed or recalled, there is nothing known to resend.
         if (!App.WallKnown) return false;
         App.Send(Api.SetWallLayout(Current), delegate(CommandResult r) {
-            if (r != CommandResult.Ok) return;
+            if (r != CommandResult.Success) return;
             App.WallKnown = true;
             editor.LayoutChanged();
             editor.SendAllWindows();
