@@ -20,6 +20,24 @@ namespace Vwp19Control.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         }
 
+        static bool stubStarted;
+
+        /// <summary>Starts the device stand-in once for the run, on every local address, port 23.</summary>
+        public static void Stub()
+        {
+            if (stubStarted) return;
+            stubStarted = true;
+            MethodInfo main = Assembly.Load("DeviceStub").GetType("Vwp19Control.Stubs.DeviceStub")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            new System.Threading.Thread(() => main.Invoke(null, new object[] { new[] { "0.0.0.0", "23" } }))
+                { IsBackground = true }.Start();
+            Until(() =>
+            {
+                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 23)) return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
+            }, what: "the stand-in");
+        }
+
         public static MainForm Start(params string[] args)
         {
             Application.EnableVisualStyles();
@@ -73,6 +91,42 @@ namespace Vwp19Control.Tests
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(c, new object[] { EventArgs.Empty });
             Application.DoEvents();
+        }
+
+        public static void Key(Control c, Keys key)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(c, new object[] { new KeyEventArgs(key) });
+            Application.DoEvents();
+        }
+
+        /// <summary>Runs <paramref name="act"/> on the first open dialog of type T, from within its modal loop,
+        /// until it returns true; after 10 s the dialog is closed instead.</summary>
+        public static void OnDialog<T>(Func<T, bool> act) where T : Form
+        {
+            var timer = new Timer { Interval = 50 };
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                {
+                    if (!(f is T) || !f.Visible) continue;
+                    if (DateTime.UtcNow > end) f.DialogResult = DialogResult.Cancel;
+                    else if (!act((T)f)) continue;
+                    timer.Dispose();
+                    return;
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>Connects the form to the stand-in through the Device card.</summary>
+        public static void Connect(MainForm form, string address = "127.0.0.1:23")
+        {
+            Stub();
+            Find<TextBox>(form, t => t.Parent is Card && ((Card)t.Parent).Title == "Device").Text = address;
+            Click(Find<PillButton>(form, "Connect"));
+            Until(() => form.Device.IsConnected && Status(form).StartsWith("Connected"), what: "connection");
         }
 
         public static object Field(object o, string name)
