@@ -129,6 +129,26 @@ namespace Vwp19Control.Tests
             Until(() => form.Device.IsConnected && Status(form).StartsWith("Connected"), what: "connection");
         }
 
+        /// <summary>Every line the form's client writes from now on.</summary>
+        public static List<string> Record(MainForm form)
+        {
+            var sent = new List<string>();
+            form.Device.LineSent += line => { lock (sent) sent.Add(line); };
+            return sent;
+        }
+
+        /// <summary>Waits until every command sent so far has its answer.</summary>
+        public static void Answered(MainForm form, int ms = 8000)
+        {
+            Until(() => ((Label)Field(form, "busyText")).Text == "", ms, "answers");
+        }
+
+        public static void Mouse(Control c, string what, int x, int y)
+        {
+            typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
         public static object Field(object o, string name)
         {
             return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
