@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -36,6 +37,31 @@ namespace Vwp19Control.Tests
                 try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 23)) return true; }
                 catch (System.Net.Sockets.SocketException) { return false; }
             }, what: "the stand-in");
+        }
+
+        /// <summary>A unit on a loopback port that refuses every command; returns the port.</summary>
+        public static int Refuser()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    var client = listener.AcceptTcpClient();
+                    new System.Threading.Thread(() =>
+                    {
+                        try
+                        {
+                            var reader = new StreamReader(client.GetStream());
+                            var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+                            while (reader.ReadLine() != null) writer.WriteLine(Api.FailedToken);
+                        }
+                        catch (IOException) { }
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public static MainForm Start(params string[] args)
@@ -86,11 +112,11 @@ namespace Vwp19Control.Tests
             return Find<Page>(f, p => p.Visible);
         }
 
-        public static void Click(Control c)
+        public static void Click(Control c, bool pump = true)
         {
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(c, new object[] { EventArgs.Empty });
-            Application.DoEvents();
+            if (pump) Application.DoEvents();
         }
 
         public static void Key(Control c, Keys key)
@@ -108,7 +134,7 @@ namespace Vwp19Control.Tests
             DateTime end = DateTime.UtcNow.AddSeconds(10);
             timer.Tick += delegate
             {
-                foreach (Form f in Application.OpenForms)
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     if (!(f is T) || !f.Visible) continue;
                     if (DateTime.UtcNow > end) f.DialogResult = DialogResult.Cancel;
@@ -157,6 +183,76 @@ namespace Vwp19Control.Tests
         public static string Status(MainForm f)
         {
             return ((Label)Field(f, "statusText")).Text;
+        }
+    }
+
+    /// <summary>A test that drives the program connected to the stand-in and reads what it sent.</summary>
+    public abstract class Session
+    {
+        protected MainForm form;
+        protected List<string> sent;
+
+        protected void Open()
+        {
+            Harness.FreshSettings();
+            form = Harness.Start();
+            Harness.Connect(form);
+            sent = Harness.Record(form);
+        }
+
+        protected void Close()
+        {
+            form.Device.Disconnect("Disconnected");
+            form.Dispose();
+        }
+
+        /// <summary>Waits until the command was sent and every answer came.</summary>
+        protected void Sent(string command, int ms = 8000)
+        {
+            Harness.Until(() => { lock (sent) return sent.Contains(command); }, ms,
+                command + " in " + string.Join(" | ", sent) + "; status " + Harness.Status(form));
+            Harness.Answered(form, 25000);
+        }
+
+        protected Page Show(string page)
+        {
+            Harness.Click(Harness.Find<NavButton>(form, page));
+            return Harness.Page(form);
+        }
+
+        /// <summary>Answers the next modal dialogs (message boxes), one answer each.</summary>
+        protected static void Answer(params DialogResult[] answers)
+        {
+            int next = 0;
+            Form last = null;
+            Harness.OnDialog<Form>(d =>
+            {
+                if (!d.Modal || d == last) return false;
+                last = d;
+                d.DialogResult = answers[next++];
+                return next == answers.Length;
+            });
+        }
+
+        /// <summary>Picks an item as the user does, raising SelectionChangeCommitted.</summary>
+        protected static void Pick(ComboBox box, int index)
+        {
+            box.SelectedIndex = index;
+            typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(box, new object[] { EventArgs.Empty });
+            Application.DoEvents();
+        }
+
+        /// <summary>Types <paramref name="text"/> into the next input box and presses OK.</summary>
+        protected static void Type(string text)
+        {
+            Harness.OnDialog<Form>(d =>
+            {
+                if (!d.Modal) return false;
+                Harness.Find<TextBox>(d, t => true).Text = text;
+                Harness.Click(Harness.Find<Button>(d, "OK"));
+                return true;
+            });
         }
     }
 }

@@ -6,33 +6,16 @@ using Xunit;
 namespace Vwp19Control.Tests
 {
     /// <summary>The Video Wall page against the stand-in, and the rules under it.</summary>
-    public class WallTests
+    public class WallTests : Session
     {
-        MainForm form;
-        List<string> sent;
         WallPage page;
         WindowEditor editor;
 
-        void Open()
+        new void Open()
         {
-            Harness.FreshSettings();
-            form = Harness.Start();
-            Harness.Connect(form);
-            sent = Harness.Record(form);
+            base.Open();
             page = (WallPage)Harness.Page(form);
             editor = Harness.Find<WindowEditor>(page, e => true);
-        }
-
-        void Close()
-        {
-            form.Device.Disconnect("Disconnected");
-            form.Dispose();
-        }
-
-        void Sent(string command, int ms = 8000)
-        {
-            Harness.Until(() => { lock (sent) return sent.Contains(command); }, ms, command + " in " + string.Join(" | ", sent) + " status " + Harness.Status(form));
-            Harness.Answered(form);
         }
 
         Tile Tile(string caption) { return Harness.Find<Tile>(page, caption); }
@@ -129,13 +112,7 @@ namespace Vwp19Control.Tests
             // A name given in the output panel shows on the routing card.
             var panel = Harness.Find<OutputPanel>(form, p => true);
             Harness.Click(Harness.Find<Chip>(panel, "Out 3"));
-            Harness.OnDialog<Form>(d =>
-            {
-                if (!d.Modal) return false;
-                Harness.Find<TextBox>(d, t => true).Text = "Left screen";
-                Harness.Click(Harness.Find<Button>(d, "OK"));
-                return true;
-            });
+            Type("Left screen");
             Harness.Click(Harness.Find<PillButton>(panel, "Rename"));
             Assert.Equal("3. Left screen", Harness.All<Label>(card).First(l => l.Text.StartsWith("3.")).Text);
             Assert.NotNull(Harness.Find<Chip>(panel, "Left s…"));
@@ -200,19 +177,13 @@ namespace Vwp19Control.Tests
             var card = Harness.Find<PresetCard>(page, c => true);
             var list = Harness.Find<ComboBox>(card, c => true);
             list.SelectedIndex = 1;
-            Harness.OnDialog<Form>(d =>
-            {
-                if (!d.Modal) return false;
-                Harness.Find<TextBox>(d, t => true).Text = "Evening";
-                Harness.Click(Harness.Find<Button>(d, "OK"));
-                return true;
-            });
+            Type("Evening");
             Harness.Click(Harness.Find<PillButton>(card, "Rename"));
             Assert.Equal("2   Evening", list.Text);
 
             Harness.Click(Tile("2x2"));
             Sent("SET WAL LAY 2X2");
-            Harness.OnDialog<Form>(d => d.Modal && (d.DialogResult = DialogResult.OK) == DialogResult.OK);
+            Answer(DialogResult.OK);
             Harness.Click(Harness.Find<PillButton>(card, "Save"));
             Sent("SET WAL SAV 2");
             Assert.Equal("Saved preset 2 (Evening)", Harness.Status(form));
