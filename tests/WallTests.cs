@@ -167,6 +167,14 @@ namespace Vwp19Control.Tests
             Harness.Mouse(bezel, "OnMouseUp", 8 + (bezel.Width - 16) / 4, 10);
             Assert.Equal(100, bezel.Value);
             Sent("SET WAL WIN 4 1970 1080 1870 1080");
+
+            // ... or for the selected window only.
+            Harness.Click(Harness.Find<Chip>(editor, "Only window 1"));
+            var top = (FlatSlider)Harness.Field(editor, "bezelY");
+            Harness.Mouse(top, "OnMouseDown", 8 + (top.Width - 16) / 4, 10);
+            Harness.Mouse(top, "OnMouseUp", 8 + (top.Width - 16) / 4, 10);
+            Sent("SET WAL WIN 1 0 0 1870 1050");
+            Assert.Equal("1970,1080,1870,1080", Text(new[] { editor.Windows[3] }));
             Close();
         }
 
