@@ -51,15 +51,15 @@ namespace Vwp19Control.Tests
             using (MainForm form = Harness.Start())
             {
                 var panel = Harness.Find<OutputPanel>(form, p => true);
-                var boxes = Harness.All<ComboBox>(panel);
+                var boxes = Harness.All<ComboBox>(panel).ToArray();
                 Harness.Click(Harness.Find<Chip>(panel, "Out 4"));
-                Assert.Equal(new[] { -1, 1 }, new[] { boxes.ElementAt(2).SelectedIndex, boxes.ElementAt(3).SelectedIndex });
+                Assert.Equal(new[] { -1, 1 }, new[] { boxes[2].SelectedIndex, boxes[3].SelectedIndex });
                 Assert.Equal(new[] { "—", "7", "—", "255" }, Harness.All<Label>(panel)
                     .Where(l => l.Location.X == 288).Select(l => l.Text));
                 foreach (string output in new[] { "Out 5", "Out 6" })
                 {
                     Harness.Click(Harness.Find<Chip>(panel, output));
-                    Assert.Equal(-1, boxes.ElementAt(3).SelectedIndex);
+                    Assert.Equal(-1, boxes[3].SelectedIndex);
                 }
             }
         }
