@@ -163,10 +163,11 @@ namespace Vwp19Control.Tests
             return sent;
         }
 
-        /// <summary>Waits until every command sent so far has its answer.</summary>
+        /// <summary>Waits until every command sent so far has its answer. The count can reach 0 on the UI
+        /// thread just before the last answer's callback is queued, so the status must have left "Sending:" too.</summary>
         public static void Answered(MainForm form, int ms = 8000)
         {
-            Until(() => ((Label)Field(form, "busyText")).Text == "", ms, "answers");
+            Until(() => ((Label)Field(form, "busyText")).Text == "" && !Status(form).StartsWith("Sending: "), ms, "answers");
         }
 
         public static void Mouse(Control c, string what, int x, int y)
