@@ -241,13 +241,15 @@ namespace Vwp19Control
             // Read before sending so a refusal can restore the last value the device accepted.
             int previous = app.Settings.GetInt(key, 0) - 1;
             int now = combo.SelectedIndex;
-            app.Send(command, delegate(CommandResult r)
+            bool sent = app.Send(command, delegate(CommandResult r)
             {
                 // Only an accepted change is stored. Setting SelectedIndex in code does not raise
                 // SelectionChangeCommitted, so the restore sends nothing.
                 if (r == CommandResult.Success) { app.Settings.Set(key, (now + 1).ToString()); }
                 else { combo.SelectedIndex = previous; }
             });
+            // Not connected: the device never got the choice, so put it back.
+            if (!sent) { combo.SelectedIndex = previous; }
         }
 
         /// <summary>

@@ -245,8 +245,9 @@ namespace Vwp19Control
             Cursor = Cursors.Hand;
         }
 
-        public int Minimum { get { return minimum; } set { minimum = value; Invalidate(); } }
-        public int Maximum { get { return maximum; } set { maximum = value; Invalidate(); } }
+        // A new bound pulls the value back into the range.
+        public int Minimum { get { return minimum; } set { minimum = value; Value = this.value; Invalidate(); } }
+        public int Maximum { get { return maximum; } set { maximum = value; Value = this.value; Invalidate(); } }
         public int Value
         {
             get { return value; }

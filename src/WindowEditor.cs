@@ -26,6 +26,7 @@ public sealed class WindowEditor : Card {
     /// </summary>
     readonly Timer debounce = new Timer { Interval = 450 };
     int visible;
+    int edited; // the window whose field edit the debounce timer is to send
     bool loading;
 
     /// <summary>
@@ -124,7 +125,7 @@ public sealed class WindowEditor : Card {
         Controls.Add(Theme.Label(
             "If displays show only part of the picture, check that Source resolution matches what the source actually sends.",
             18, buttons + 58, Theme.Small, Theme.Muted));
-        debounce.Tick += delegate { debounce.Stop(); if (live.Checked) SendSelected(); };
+        debounce.Tick += delegate { debounce.Stop(); if (live.Checked) SendSelected(edited); };
         // Only one send is held at a time. A newer send replaces an older one, and the timer runs
         // it once.
         hold.Tick += delegate { hold.Stop(); Action a = held; held = null; if (a != null) a(); };
@@ -401,6 +402,9 @@ public sealed class WindowEditor : Card {
         if (na != null) w.Angle = (int) na.Value;
         Canvas.Invalidate();
         Store();
+        // An edit of another window still waiting for the pause is sent now, before this one takes the timer.
+        if (debounce.Enabled && edited != Canvas.Selected && live.Checked) SendSelected(edited);
+        edited = Canvas.Selected;
         debounce.Stop();
         debounce.Start();
     }
@@ -419,10 +423,11 @@ public sealed class WindowEditor : Card {
         return null;
     }
 
-    void SendSelected() {
-        if (Held(SendSelected)) return;
-        debounce.Stop();
-        int i = Canvas.Selected;
+    void SendSelected(int i = -1) {
+        // A debounced edit names its window, which may no longer be the selected one.
+        if (i < 0) i = Canvas.Selected;
+        if (Held(delegate { SendSelected(i); })) return;
+        if (i == edited) debounce.Stop();
         string bad = Validate(Windows[i]);
         if (bad != null) { app.Status("Window " + (i + 1) + ": " + bad, Theme.Bad); return; }
         app.Send(build(i + 1, Windows[i]));

@@ -133,12 +133,15 @@ namespace Vwp19Control.Tests
             var nx = (NumericUpDown)Harness.Field(editor, "nx");
             var nw = (NumericUpDown)Harness.Field(editor, "nw");
 
-            // Pick window 2 by its chip and type a position: sent after the pause.
+            // Pick window 2 by its chip and type a position: sent after the pause, for window 2
+            // even when window 3 is picked before the pause ends.
             Harness.Click(Harness.Find<Chip>(editor, "2"));
             Assert.Equal(1, editor.Canvas.Selected);
             nx.Value = 901;
             Assert.Equal(900, editor.Windows[1].X);
+            Harness.Click(Harness.Find<Chip>(editor, "3"));
             Sent("SET WAL WIN 2 900 0 960 540", 6000);
+            Assert.DoesNotContain("SET WAL WIN 3 0 540 960 540", sent);
 
             // Drag window 1 on the canvas by 20 screen pixels: about 92 input pixels.
             Harness.Mouse(editor.Canvas, "OnMouseDown", 60, 40);
