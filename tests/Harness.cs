@@ -210,8 +210,10 @@ namespace Vwp19Control.Tests
         /// <summary>Waits until the command was sent and every answer came.</summary>
         protected void Sent(string command, int ms = 8000)
         {
+            string before;
+            lock (sent) before = string.Join(" | ", sent);
             Harness.Until(() => { lock (sent) return sent.Contains(command); }, ms,
-                command + " in " + string.Join(" | ", sent) + "; status " + Harness.Status(form));
+                command + " in " + before + "; status " + Harness.Status(form));
             Harness.Answered(form, 25000);
         }
 

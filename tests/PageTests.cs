@@ -131,7 +131,7 @@ namespace Vwp19Control.Tests
             Harness.Click(Harness.Find<Chip>(panel, "Out 3"));
             Pick(res, 12);
             Sent("SET OUT RES 3 13");
-            Harness.Until(() => sent.Count(c => c == "SET WAL LAY 2X2") == 2, what: "layout again");
+            Harness.Until(() => { lock (sent) return sent.Count(c => c == "SET WAL LAY 2X2") == 2; }, what: "layout again");
             Sent("SET WAL WIN 4 960 540 960 540", 6000);
 
             Harness.Click(Harness.Find<Chip>(panel, "All"));
