@@ -204,7 +204,7 @@ namespace Vwp19Control
         private void ShowOutputNames()
         {
             // Chip 0 keeps its fixed "All" text.
-            for (int o = 1; o <= 9; o++)
+            for (int o = 1; o <= Api.Outputs; o++)
             {
                 outputChips[o].Text = ChipText(o);
                 tips.SetToolTip(outputChips[o], "Output " + o + (app.OutputName(o, "").Length > 0 ? ": " + app.OutputName(o, "") : ""));

@@ -54,7 +54,8 @@ namespace Vwp19Control
 
             AddCard(RoutingCard("Output routing",
                 "Choose which cell of the source each rotated output shows.",
-                6, 6, "RotRoute", Api.SetRotationRoute), RoutingCardHeight(6));
+                Api.RotationWindows, Api.RotationWindows, "RotRoute", Api.SetRotationRoute),
+                RoutingCardHeight(Api.RotationWindows));
 
             presets = AddCard(new PresetCard(app, "Rotation presets", "RotPreset",
                 Api.SaveRotationPreset, Api.LoadRotationPreset,
@@ -179,12 +180,12 @@ namespace Vwp19Control
                                      "displays show the unit's own message or go blank.",
                                      24, 66, Theme.Small, Theme.Warn));
             NextY = 96;
-            var editor = AddCard(new WindowEditor(app, "Rotation windows", 6, true, "RotWin",
+            var editor = AddCard(new WindowEditor(app, "Rotation windows", Api.RotationWindows, true, "RotWin",
                 (n, w) => Api.SetRotationWindow(n, w.X, w.Y, w.W, w.H, w.Angle)), 392);
             // Reset reads the source size when it runs, so it follows a source change. The first
             // load uses the size at construction.
-            editor.Reset = () => editor.SetWindows(WindowEditor.Grid(6, 3, 2, App.SourceWidth, App.SourceHeight));
-            editor.Load(WindowEditor.Grid(6, 3, 2, app.SourceWidth, app.SourceHeight));
+            editor.Reset = () => editor.SetWindows(WindowEditor.Grid(Api.RotationWindows, 3, 2, App.SourceWidth, App.SourceHeight));
+            editor.Load(WindowEditor.Grid(Api.RotationWindows, 3, 2, app.SourceWidth, app.SourceHeight));
             editor.Canvas.ShowGrid = false;
 
             presets = AddCard(new PresetCard(app, "Rotation presets", "RotPreset",
@@ -407,7 +408,7 @@ namespace Vwp19Control
         {
             var lines = new System.Collections.Generic.List<string>();
             lines.Add("Software version:  3.2.4");
-            lines.Add("Control protocol:  ASCII over telnet, port " + 23 + " (API V3)");
+            lines.Add("Control protocol:  ASCII over telnet, port " + Api.TelnetPort + " (API V3)");
             lines.Add("Connection:  " + (App.Device.IsConnected
                 ? App.Device.Host + ":" + App.Device.Port : "not connected"));
             DiscoveredDevice d = App.LastDiscovered;
@@ -457,7 +458,7 @@ namespace Vwp19Control
             };
             log.Controls.Add(this.log);
             input = new TextBox { Location = new Point(18, 350), Width = 400, Font = Theme.Mono,
-                                  MaxLength = 128, CharacterCasing = CharacterCasing.Upper };
+                                  MaxLength = Api.MaxLineLength, CharacterCasing = CharacterCasing.Upper };
             input.KeyDown += InputKeyDown;
             log.Controls.Add(input);
             var send = new PillButton("Send", ButtonKind.Primary, 428, 346, 80);
@@ -615,10 +616,10 @@ namespace Vwp19Control
 
             Controls.Add(new Label { Text = "Columns (displays across)", Location = new Point(14, 18),
                                      AutoSize = true });
-            cols = Theme.Number(220, 14, 100, 1, 9, initialCols);
+            cols = Theme.Number(220, 14, 100, 1, Api.Outputs, initialCols);
             Controls.Add(cols);
             Controls.Add(new Label { Text = "Rows (displays down)", Location = new Point(14, 52), AutoSize = true });
-            rows = Theme.Number(220, 48, 100, 1, 9, initialRows);
+            rows = Theme.Number(220, 48, 100, 1, Api.Outputs, initialRows);
             Controls.Add(rows);
             note = new Label { Location = new Point(14, 86), Size = new Size(312, 34) };
             Controls.Add(note);
@@ -642,12 +643,12 @@ namespace Vwp19Control
             int cells = Cols * Rows;
             // At most nine displays in total. For example, 3 x 3 uses 9 and is allowed, while 4 x
             // 3 needs 12 and disables Apply. Each box alone accepts 1–9.
-            bool fits = cells <= 9;
+            bool fits = cells <= Api.Outputs;
             ok.Enabled = fits;
             note.ForeColor = fits ? Theme.Muted : Theme.Bad;
             note.Text = fits
-                ? Cols + " x " + Rows + " uses " + cells + " of the " + 9 + " outputs."
-                : Cols + " x " + Rows + " needs " + cells + " displays; the unit has " + 9 + " outputs.";
+                ? Cols + " x " + Rows + " uses " + cells + " of the " + Api.Outputs + " outputs."
+                : Cols + " x " + Rows + " needs " + cells + " displays; the unit has " + Api.Outputs + " outputs.";
         }
     }
 

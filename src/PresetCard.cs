@@ -55,7 +55,7 @@ namespace Vwp19Control
             // becomes slot 1.
             int slot = Math.Max(0, list.SelectedIndex);
             list.Items.Clear();
-            for (int i = 1; i <= 8; i++)
+            for (int i = 1; i <= Api.PresetCount; i++)
             {
                 // Slots 1 to 8 sit at list indexes 0 to 7, hence Slot adds one.
                 list.Items.Add(i + "   " + PresetName(i));

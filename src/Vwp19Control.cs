@@ -362,7 +362,7 @@ namespace Vwp19Control
             // once.
             if (connecting) return;
             string host = hostBox.Text.Trim();
-            int port = 23;
+            int port = Api.TelnetPort;
             int colon = host.LastIndexOf(':');
             if (colon > 0)
             {

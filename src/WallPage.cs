@@ -42,10 +42,10 @@ public sealed class WallPage : Page {
             layoutCard.Controls.Add(tiles[i]);
         }
 
-        AddCard(RoutingCard("Output routing", "Choose which HDMI port each output shows.", 9, 9,
-            "WallRoute", Api.SetWallRoute), Page.RoutingCardHeight(9));
+        AddCard(RoutingCard("Output routing", "Choose which HDMI port each output shows.", Api.Outputs, Api.WallWindows,
+            "WallRoute", Api.SetWallRoute), Page.RoutingCardHeight(Api.Outputs));
 
-        editor = AddCard<WindowEditor>(new WindowEditor(app, "Crop & position", 9, false, "WallWin",
+        editor = AddCard<WindowEditor>(new WindowEditor(app, "Crop & position", Api.WallWindows, false, "WallWin",
             delegate(int n, Win w) { return Api.SetWallWindow(n, w.X, w.Y, w.W, w.H); }), 520);
         editor.Reset = delegate { FitToLayout(); };
         editor.AddBezelControls(384);
@@ -61,7 +61,7 @@ public sealed class WallPage : Page {
         // tiles.
         layout = Math.Max(0, Math.Min(tiles.Length - 1, app.Settings.GetInt("WallLayout", 0)));
         WallLayout l = Current;
-        editor.Load(WindowEditor.Grid(9,
+        editor.Load(WindowEditor.Grid(Api.WallWindows,
             l.Cols, l.Rows, app.SourceWidth, app.SourceHeight));
         ShowLayout();
     }
@@ -72,7 +72,7 @@ public sealed class WallPage : Page {
         // A custom layout needs at least one column and one row and no more than nine cells.
         // Anything else falls back to 9x1.
         if (p.Length == 2 && Int32.TryParse(p[0], out c) && Int32.TryParse(p[1], out r)
-            && c >= 1 && r >= 1 && c * r <= 9) return Api.CustomWallLayout(c, r);
+            && c >= 1 && r >= 1 && c * r <= Api.Outputs) return Api.CustomWallLayout(c, r);
         return Api.CustomWallLayout(9, 1);
     }
 
@@ -132,7 +132,7 @@ public sealed class WallPage : Page {
         editor.LayoutChanged();   // the recalled layout may grow or shrink the grid
         string[] fields = App.Settings.Get("WallPresetState" + n, "").Split('|');
         string[] dims = fields.Length == 4 ? fields[2].Split('x') : new string[0];
-        Win[] wins = fields.Length == 4 ? WindowEditor.ParseWindows(fields[3], 9) : null;
+        Win[] wins = fields.Length == 4 ? WindowEditor.ParseWindows(fields[3], Api.WallWindows) : null;
         int preset = 0, width = 0, height = 0;
         // Any missing or malformed part keeps the editor as it is. Windows from a half-read record
         // are never shown.
@@ -180,7 +180,7 @@ public sealed class WallPage : Page {
 
     void FitToLayout() {
         WallLayout L = Current;
-        editor.SetWindows(WindowEditor.Grid(9, L.Cols, L.Rows, App.SourceWidth, App.SourceHeight));
+        editor.SetWindows(WindowEditor.Grid(Api.WallWindows, L.Cols, L.Rows, App.SourceWidth, App.SourceHeight));
     }
 
     void ShowLayout() {
@@ -191,7 +191,7 @@ public sealed class WallPage : Page {
         editor.SetGrid(l.Cols, l.Rows);
         editor.SetVisibleCount(l.Cols * l.Rows);
         // Custom layouts send all nine windows. Built-in layouts send only the visible ones.
-        editor.SendAllCount = l.IsCustom ? 9 : 0;
+        editor.SendAllCount = l.IsCustom ? Api.WallWindows : 0;
     }
 
     public override void OnShown() { presets.RefreshNames(); }

@@ -138,7 +138,6 @@ public sealed class WindowEditor : Card {
     // relearns the layout, and acting during that window does nothing at all.
     // So after a layout change we hold any send until the unit has settled.
     Action held;
-    const int settle = 3000;
     DateTime holdUntil = DateTime.MinValue;
     readonly Timer hold = new Timer();
 
@@ -147,7 +146,7 @@ public sealed class WindowEditor : Card {
     /// never runs after the new layout.
     /// </summary>
     public void LayoutChanged() {
-        holdUntil = DateTime.UtcNow.AddMilliseconds(settle);
+        holdUntil = DateTime.UtcNow.AddMilliseconds(Api.LayoutSettleMs);
         hold.Stop();
         held = null;
     }
@@ -162,7 +161,7 @@ public sealed class WindowEditor : Card {
         hold.Stop();
         hold.Interval = wait + 20;
         hold.Start();
-        app.Status("Waiting " + (settle / 1000) + " s for the unit to finish changing "
+        app.Status("Waiting " + (Api.LayoutSettleMs / 1000) + " s for the unit to finish changing "
             + "layout before placing windows...", Theme.Warn);
         return true;
     }
