@@ -23,9 +23,7 @@ namespace Vwp19Control
             : base(app, "Rotation Fixed", "Ready-made layouts that rotate all six outputs by 90°. " +
                                           "Pick one, then assign the outputs.")
         {
-            Controls.Add(Theme.Label("Rotation is supported with a source up to 1080p. With a 4K source some " +
-                                     "displays show the unit's own message or go blank.",
-                                     24, 66, Theme.Small, Theme.Warn));
+            Controls.Add(Theme.Label(Api.RotationNote, 24, 66, Theme.Small, Theme.Warn));
             // Cards start below the warning label.
             NextY = 96;
 
@@ -176,9 +174,7 @@ namespace Vwp19Control
             : base(app, "Rotation Any",
                    "Place each of the six rotation windows yourself, at any angle from 0 to 359°.")
         {
-            Controls.Add(Theme.Label("Rotation is supported with a source up to 1080p. With a 4K source some " +
-                                     "displays show the unit's own message or go blank.",
-                                     24, 66, Theme.Small, Theme.Warn));
+            Controls.Add(Theme.Label(Api.RotationNote, 24, 66, Theme.Small, Theme.Warn));
             NextY = 96;
             var editor = AddCard(new WindowEditor(app, "Rotation windows", Api.RotationWindows, true, "RotWin",
                 (n, w) => Api.SetRotationWindow(n, w.X, w.Y, w.W, w.H, w.Angle)), 392);
@@ -296,10 +292,10 @@ namespace Vwp19Control
             {
                 var answer = MessageBox.Show(this, "Restore the device to factory defaults?\n\n" +
                     "All settings and presets on the unit are erased.",
-                    "BG-UHD-VWP19 Control", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
+                    AppInfo.Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
                     MessageBoxDefaultButton.Button2);
                 // Cancel is the default button, so pressing Enter does not erase the unit.
-                if (answer == DialogResult.OK) App.Send("SET SYS RST");
+                if (answer == DialogResult.OK) App.Send(Api.FactoryReset);
             };
             maint.Controls.Add(reboot);
             maint.Controls.Add(reset);
@@ -371,7 +367,7 @@ namespace Vwp19Control
                 "Write these network settings to the unit?\n\n" + summary + "\n\n" +
                 "They take effect when the unit next reboots. From then on it answers at the new " +
                 "address only; it answers at " + App.Device.Host + " now.",
-                "BG-UHD-VWP19 Control", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
+                AppInfo.Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
                 MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.OK) return;
             App.Send(command, r =>
@@ -380,7 +376,7 @@ namespace Vwp19Control
                 var reboot = MessageBox.Show(this,
                     "Network settings written. They apply after a reboot.\n\nReboot the device now? " +
                     "Afterwards, reconnect using " + newAddress + ".",
-                    "BG-UHD-VWP19 Control", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                    AppInfo.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (reboot == DialogResult.Yes) Reboot(newAddress);
             });
         }
@@ -393,11 +389,11 @@ namespace Vwp19Control
         {
             if (note == null)
             {
-                var answer = MessageBox.Show(this, "Reboot the device now?", "BG-UHD-VWP19 Control",
+                var answer = MessageBox.Show(this, "Reboot the device now?", AppInfo.Title,
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                 if (answer != DialogResult.OK) return;
             }
-            App.Send("SET SYS RBT", r =>
+            App.Send(Api.Reboot, r =>
             {
                 if (r == CommandResult.Success)
                     App.Status("Rebooting." + (note != null ? " Reconnect using " + note + "." : " Reconnect when the unit is back up."), Theme.Warn);
@@ -407,7 +403,7 @@ namespace Vwp19Control
         public override void OnShown()
         {
             var lines = new System.Collections.Generic.List<string>();
-            lines.Add("Software version:  3.2.4");
+            lines.Add("Software version:  " + AppInfo.Version);
             lines.Add("Control protocol:  ASCII over telnet, port " + Api.TelnetPort + " (API V3)");
             lines.Add("Connection:  " + (App.Device.IsConnected
                 ? App.Device.Host + ":" + App.Device.Port : "not connected"));
@@ -415,7 +411,7 @@ namespace Vwp19Control
             if (d != null)
             {
                 lines.Add("");
-                lines.Add("Unit:  BG-UHD-VWP19");
+                lines.Add("Unit:  " + AppInfo.Model);
                 lines.Add("MAC:  " + d.Mac + "     IP: " + d.Ip + " (" + (d.Dhcp ? "DHCP" : "static") + ")" +
                           "     Mask: " + d.Mask + "     Gateway: " + d.Gateway);
             }

@@ -48,7 +48,7 @@ namespace Vwp19Control
 
         public MainForm()
         {
-            Text = "BG-UHD-VWP19 Control";
+            Text = AppInfo.Title;
             Font = Theme.Body;
             BackColor = Theme.Frame;
             ForeColor = Theme.Text;
@@ -80,7 +80,7 @@ namespace Vwp19Control
                 Ui(delegate
                 {
                     // Any reply containing "[Failed]", in any letter case, is logged as an error.
-                    LogKind kind = line.IndexOf("[Failed]", StringComparison.OrdinalIgnoreCase) >= 0
+                    LogKind kind = line.IndexOf(Api.FailedToken, StringComparison.OrdinalIgnoreCase) >= 0
                         ? LogKind.Error : LogKind.Received;
                     console.Append(kind, line);
                 });
@@ -162,12 +162,12 @@ namespace Vwp19Control
             catch { }
             card.Controls.Add(logo);
 
-            Label title = Theme.Label("BG-UHD-VWP19", 206, 14, Theme.H2, Theme.Text);
+            Label title = Theme.Label(AppInfo.Model, 206, 14, Theme.H2, Theme.Text);
             card.Controls.Add(title);
-            Label sub = Theme.Label("4K UHD Advanced Multi Input Video Wall Processor", 207, 40,
+            Label sub = Theme.Label(AppInfo.Tagline, 207, 40,
                                     Theme.Body, Theme.Muted);
             card.Controls.Add(sub);
-            Label ver = Theme.Label("v3.2.4  ·  Telnet API V3", 0, 0,
+            Label ver = Theme.Label("v" + AppInfo.Version + "  ·  Telnet API V3", 0, 0,
                                     Theme.Small, Theme.Muted);
             ver.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             card.Controls.Add(ver);
