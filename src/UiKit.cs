@@ -65,8 +65,8 @@ namespace Vwp19Control
             // The dotted focus rectangle sits 3 px inside the edge and shows only when Windows
             // asks for focus cues, which is usually after keyboard use.
             if (Focused && ShowFocusCues)
-                using (Pen near = new Pen(Theme.Text) { DashStyle = DashStyle.Dot })
-                    g.DrawRectangle(near, 3, 3, Width - 7, Height - 7);
+                using (Pen focus = new Pen(Theme.Text) { DashStyle = DashStyle.Dot })
+                    g.DrawRectangle(focus, 3, 3, Width - 7, Height - 7);
 
             // NoPrefix draws an "&" in the text as a literal character instead of an access-key
             // underline.
@@ -303,8 +303,8 @@ namespace Vwp19Control
             }
 
             if (Focused && ShowFocusCues)
-                using (Pen near = new Pen(Theme.Muted) { DashStyle = DashStyle.Dot })
-                    g.DrawRectangle(near, 0, 0, Width - 1, Height - 1);
+                using (Pen focus = new Pen(Theme.Muted) { DashStyle = DashStyle.Dot })
+                    g.DrawRectangle(focus, 0, 0, Width - 1, Height - 1);
         }
 
         void SetFromMouse(int mx)

@@ -134,9 +134,9 @@ namespace Vwp19Control
                 g.DrawRectangle(border, pic.X, pic.Y, pic.Width - 1, pic.Height - 1);
 
             string size = SourceWidth + " x " + SourceHeight;
-            Size szz = TextRenderer.MeasureText(size, Theme.Small);
+            Size textSize = TextRenderer.MeasureText(size, Theme.Small);
             TextRenderer.DrawText(g, size, Theme.Small,
-                new Point((int)pic.Right - szz.Width - 4, (int)pic.Bottom - 16),
+                new Point((int)pic.Right - textSize.Width - 4, (int)pic.Bottom - 16),
                 Color.FromArgb(150, 156, 176));
         }
 
@@ -163,8 +163,8 @@ namespace Vwp19Control
                 using (SolidBrush handle = new SolidBrush(Color.White))
                     g.FillRectangle(handle, local.Right - 7, local.Bottom - 7, 7, 7);
             // The dot near the top edge shows which way a rotated window faces.
-            using (SolidBrush stripe = new SolidBrush(Color.FromArgb(200, 20, 20, 20)))
-                g.FillEllipse(stripe, -3, local.Y + 3, 6, 6);
+            using (SolidBrush dot = new SolidBrush(Color.FromArgb(200, 20, 20, 20)))
+                g.FillEllipse(dot, -3, local.Y + 3, 6, 6);
             using (StringFormat sf = new StringFormat())
             {
                 sf.Alignment = StringAlignment.Center;
