@@ -27,8 +27,7 @@ namespace Vwp19Control
             Controls.Add(Theme.Label(title, 22, 16, Theme.H1, Theme.Text));
             if (subtitle != null)
             {
-                Label sub = Theme.Label(subtitle, 24, 46, Theme.Body, Theme.Muted);
-                Controls.Add(sub);
+                Controls.Add(Theme.Label(subtitle, 24, 46, Theme.Body, Theme.Muted));
                 NextY = 76;
             }
         }

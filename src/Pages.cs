@@ -419,7 +419,7 @@ namespace Vwp19Control
             {
                 lines.Add("Use Find (top left) to read the unit's MAC address and network details.");
             }
-            info.Text = string.Join("\n", lines.ToArray());
+            info.Text = string.Join("\n", lines);
         }
     }
 

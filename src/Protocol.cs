@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace Vwp19Control
 {
     /// <summary>What a single send produced.</summary>

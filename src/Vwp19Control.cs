@@ -162,11 +162,8 @@ namespace Vwp19Control
             catch { }
             card.Controls.Add(logo);
 
-            Label title = Theme.Label(AppInfo.Model, 206, 14, Theme.H2, Theme.Text);
-            card.Controls.Add(title);
-            Label sub = Theme.Label(AppInfo.Tagline, 207, 40,
-                                    Theme.Body, Theme.Muted);
-            card.Controls.Add(sub);
+            card.Controls.Add(Theme.Label(AppInfo.Model, 206, 14, Theme.H2, Theme.Text));
+            card.Controls.Add(Theme.Label(AppInfo.Tagline, 207, 40, Theme.Body, Theme.Muted));
             Label ver = Theme.Label("v" + AppInfo.Version + "  ·  Telnet API V3", 0, 0,
                                     Theme.Small, Theme.Muted);
             ver.Anchor = AnchorStyles.Top | AnchorStyles.Right;
