@@ -20,13 +20,7 @@ namespace Vwp19Control
 
         public DiscoveryDialog()
         {
-            Text = "Find devices";
-            Font = Theme.Body;
-            ClientSize = new Size(640, 300);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ShowInTaskbar = false;
+            Theme.Dialog(this, "Find devices", 640, 300);
 
             list = new ListView
             {

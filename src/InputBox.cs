@@ -11,13 +11,7 @@ namespace Vwp19Control
         {
             using (Form form = new Form())
             {
-                form.Text = title;
-                form.Font = Theme.Body;
-                form.ClientSize = new Size(360, 128);
-                form.FormBorderStyle = FormBorderStyle.FixedDialog;
-                form.MaximizeBox = form.MinimizeBox = false;
-                form.StartPosition = FormStartPosition.CenterParent;
-                form.ShowInTaskbar = false;
+                Theme.Dialog(form, title, 360, 128);
                 form.Controls.Add(new Label { Text = prompt, Location = new Point(14, 14), Size = new Size(332, 20) });
                 TextBox box = new TextBox { Text = text, Location = new Point(14, 40), Width = 332 };
                 form.Controls.Add(box);

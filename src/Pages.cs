@@ -602,13 +602,7 @@ namespace Vwp19Control
 
         public CustomLayoutDialog(int initialCols, int initialRows)
         {
-            Text = "Custom layout";
-            Font = Theme.Body;
-            ClientSize = new Size(340, 168);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ShowInTaskbar = false;
+            Theme.Dialog(this, "Custom layout", 340, 168);
 
             Controls.Add(new Label { Text = "Columns (displays across)", Location = new Point(14, 18),
                                      AutoSize = true });
